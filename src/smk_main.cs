@@ -54,14 +54,14 @@ namespace ProSimuladorDLL
         }
 
         /// <summary>
-        /// Returns the settings path, or the relative default "Data\ProSimulador.ini" when none was
+        /// Returns the settings path, or the relative default ".\Data\ProSimulador.ini" when none was
         /// set. The default is resolved against the current working directory.
         /// </summary>
         public String getConfigFile()
         {
             if (configFile == "")
             {
-                this.configFile = @"Data\ProSimulador.ini";
+                this.configFile = @".\Data\ProSimulador.ini";
             }
             return configFile;
         }
