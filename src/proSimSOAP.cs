@@ -749,6 +749,10 @@ namespace ProSimuladorDLL
 		/// </summary>
 		public int checkWS(){
 			try{
+				if (cfg == null) {
+					cfg = new ConfigValues ();
+					cfg.readConfigFile (cfg.getConfigFile ());
+				}
 			
 				string url = "http://ws-check.example/ws/index.php";
 				string xsltfile = cfg.getDataDir()+@"\"+ "checkWS.xsl";

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using Mono.Data.Sqlite;
 using Xunit;
 
 [assembly: CollectionBehavior (DisableTestParallelization = true)]
@@ -24,6 +26,22 @@ namespace Tests
 				File.Copy (file, copy);
 			}
 			Environment.CurrentDirectory = root;
+		}
+
+		/// <summary>
+		/// The first column of what the query finds in the library's database.
+		/// </summary>
+		protected static List<string> column(string sql)
+		{
+			List<string> values = new List<string> ();
+			using (SqliteConnection conn = new SqliteConnection ("Data Source=" + Path.Combine ("Data", "Prosimulador", "ProSimulador.db"))) {
+				conn.Open ();
+				using (SqliteCommand cmd = new SqliteCommand (sql, conn))
+				using (SqliteDataReader reader = cmd.ExecuteReader ())
+					while (reader.Read ())
+						values.Add (Convert.ToString (reader.GetValue (0)));
+			}
+			return values;
 		}
 
 		public virtual void Dispose()
