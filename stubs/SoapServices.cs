@@ -196,13 +196,14 @@ namespace Stubs
 		}
 
 		/// <summary>
-		/// Runs the services on port 80 (the services' host names) and 8731 (the [endPoint]) until
-		/// it is stopped.
+		/// Runs the services until it is stopped, on the ports given, or else on port 80 (the
+		/// services' host names) and 8731 (the [endPoint]).
 		/// </summary>
-		static void Main()
+		static void Main(string[] args)
 		{
-			using (new SoapServices (80, 8731)) {
-				Console.WriteLine ("Stand-in web services on ports 80 and 8731");
+			int[] ports = args.Length > 0 ? Array.ConvertAll (args, int.Parse) : new[]{ 80, 8731 };
+			using (new SoapServices (ports)) {
+				Console.WriteLine ("Stand-in web services on ports " + string.Join (" and ", ports));
 				Thread.Sleep (Timeout.Infinite);
 			}
 		}
