@@ -38,7 +38,7 @@ namespace SMKCOM
 			return conn;
 		}
 
-		private static SqliteCommand command(SqliteConnection conn, string sql, object[] namesAndValues)
+		private static SqliteCommand command(SqliteConnection conn, string sql, params object[] namesAndValues)
 		{
 			SqliteCommand cmd = new SqliteCommand (sql, conn);
 			for (int i = 0; i + 1 < namesAndValues.Length; i += 2)
@@ -70,7 +70,7 @@ namespace SMKCOM
 		private static void sendQueued(SqliteConnection conn, string query, string table, string url)
 		{
 			List<string[]> rows = new List<string[]> ();
-			using (SqliteCommand cmd = command (conn, query, new object[0]))
+			using (SqliteCommand cmd = command (conn, query))
 			using (SqliteDataReader reader = cmd.ExecuteReader ())
 				while (reader.Read ())
 					rows.Add (new string[]{ reader.GetInt64 (0).ToString (), reader.GetString (1), reader.GetString (2) });
@@ -107,7 +107,7 @@ namespace SMKCOM
 
 				case "nextAulaPS":
 					string[] aula = new string[]{ "", "", "", "" };
-					using (SqliteCommand cmd = command (conn, "SELECT AULA_ID, EXERCICE_BLOCK, ASSIGNED_INSTRUCTOR_CPF, ASSIGNED_INSTRUCTOR_NAME FROM AULAS_PS WHERE STATUS = 0 ORDER BY rowid LIMIT 1", new object[0]))
+					using (SqliteCommand cmd = command (conn, "SELECT AULA_ID, EXERCICE_BLOCK, ASSIGNED_INSTRUCTOR_CPF, ASSIGNED_INSTRUCTOR_NAME FROM AULAS_PS WHERE STATUS = 0 ORDER BY rowid LIMIT 1"))
 					using (SqliteDataReader reader = cmd.ExecuteReader ())
 						if (reader.Read ())
 							for (int i = 0; i < aula.Length; i++)
@@ -152,7 +152,7 @@ namespace SMKCOM
 
 				case "compSessionPSSocrates":
 					long found;
-					using (SqliteCommand cmd = command (conn, "SELECT COUNT(*) FROM AULAS_PS WHERE AULA_ID = @id", new object[]{ "@id", XML.getElement (request, "AULA_ID") }))
+					using (SqliteCommand cmd = command (conn, "SELECT COUNT(*) FROM AULAS_PS WHERE AULA_ID = @id", "@id", XML.getElement (request, "AULA_ID")))
 						found = (long)cmd.ExecuteScalar ();
 					File.WriteAllText (folder + "responseCompSessionPSSocrates.xml", "<?xml version=\"1.0\" encoding=\"utf-8\"?><compSessionPSSocrates><EXISTE_AULA>" + (found > 0 ? "S" : "N") + "</EXISTE_AULA></compSessionPSSocrates>");
 					break;

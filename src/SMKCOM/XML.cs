@@ -11,18 +11,23 @@ namespace SMKCOM
 	/// </summary>
 	public static class XML
 	{
+		private static XmlDocument load(string xml)
+		{
+			XmlDocument doc = new XmlDocument ();
+			doc.LoadXml (xml);
+			return doc;
+		}
+
 		/// <summary>
 		/// The elements named so, or null when the text is not XML.
 		/// </summary>
 		private static XmlNodeList findElements(string xml, string name)
 		{
-			XmlDocument doc = new XmlDocument ();
 			try {
-				doc.LoadXml (xml);
+				return load (xml).GetElementsByTagName (name, "*");
 			} catch (XmlException) {
 				return null;
 			}
-			return doc.GetElementsByTagName (name, "*");
 		}
 
 		/// <summary>
@@ -56,9 +61,7 @@ namespace SMKCOM
 		/// </summary>
 		public static string getOperation(string message)
 		{
-			XmlDocument doc = new XmlDocument ();
-			doc.LoadXml (message);
-			return doc.DocumentElement.Name;
+			return load (message).DocumentElement.Name;
 		}
 
 		/// <summary>
@@ -66,8 +69,7 @@ namespace SMKCOM
 		/// </summary>
 		public static void insertElement(ref string message, string name, string value)
 		{
-			XmlDocument doc = new XmlDocument ();
-			doc.LoadXml (message);
+			XmlDocument doc = load (message);
 			XmlNodeList nodes = doc.GetElementsByTagName (name, "*");
 			XmlNode node = nodes.Count > 0 ? nodes [0] : doc.DocumentElement.AppendChild (doc.CreateElement (name));
 			node.InnerText = value;
