@@ -47,17 +47,33 @@ namespace SMKCOM
 
 		public static string createPSSession(string aulaId, string serialNumber, string hwid, string exerciceBlock)
 		{
-			return performSOAPOperation (buildCall ("createPSSession", "AULA_ID", aulaId, "SERIAL_NUMBER", serialNumber, "HWID", hwid, "EXERCICE_BLOCK", exerciceBlock), "createPSSession", sessionsURL);
+			return performSOAPOperation (buildCreatePSSession (aulaId, serialNumber, hwid, exerciceBlock), "createPSSession", sessionsURL);
 		}
 
 		public static string createPSDemo(string aulaId, string serialNumber, string hwid, string beginTime)
 		{
-			return performSOAPOperation (buildCall ("createPSDemo", "AULA_ID", aulaId, "SERIAL_NUMBER", serialNumber, "HWID", hwid, "BEGIN_TIME", beginTime), "createPSDemo", sessionsURL);
+			return performSOAPOperation (buildCreatePSDemo (aulaId, serialNumber, hwid, beginTime), "createPSDemo", sessionsURL);
 		}
 
 		public static string closePSDemo(string aulaId, string endTime)
 		{
 			return performSOAPOperation (buildCall ("closePSDemo", "AULA_ID", aulaId, "END_TIME", endTime), "closePSDemo", sessionsURL);
+		}
+
+		/// <summary>
+		/// The createPSSession call, sent here or queued by dbFunc.
+		/// </summary>
+		internal static string buildCreatePSSession(string aulaId, string serialNumber, string hwid, string exerciceBlock)
+		{
+			return buildCall ("createPSSession", "AULA_ID", aulaId, "SERIAL_NUMBER", serialNumber, "HWID", hwid, "EXERCICE_BLOCK", exerciceBlock);
+		}
+
+		/// <summary>
+		/// The createPSDemo call, sent here or queued by dbFunc.
+		/// </summary>
+		internal static string buildCreatePSDemo(string aulaId, string serialNumber, string hwid, string beginTime)
+		{
+			return buildCall ("createPSDemo", "AULA_ID", aulaId, "SERIAL_NUMBER", serialNumber, "HWID", hwid, "BEGIN_TIME", beginTime);
 		}
 
 		/// <summary>

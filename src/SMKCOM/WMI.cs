@@ -96,11 +96,12 @@ namespace SMKCOM
 				case "insertAulasPS":
 					string[] aulaIds = XML.getAllElements (request, "AULA_ID");
 					string[] exerciceBlocks = XML.getAllElements (request, "EXERCICE_BLOCK");
+					string serialNumber = XML.getElement (request, "SERIAL_NUMBER"), hwid = XML.getElement (request, "HWID");
+					string instructorCPF = XML.getElement (request, "ASSIGNED_INSTRUCTOR_CPF"), instructorName = XML.getElement (request, "ASSIGNED_INSTRUCTOR_NAME");
 					for (int i = 0; i < aulaIds.Length; i++) {
 						if (aulaIds [i] != "false" && aulaIds [i] != "") {
 							execute (conn, "INSERT OR REPLACE INTO AULAS_PS (AULA_ID, EXERCICE_BLOCK, SERIAL_NUMBER, HWID, ASSIGNED_INSTRUCTOR_CPF, ASSIGNED_INSTRUCTOR_NAME, STATUS) VALUES (@id, @block, @serial, @hwid, @cpf, @name, 0)",
-								"@id", aulaIds [i], "@block", exerciceBlocks [i], "@serial", XML.getElement (request, "SERIAL_NUMBER"), "@hwid", XML.getElement (request, "HWID"),
-								"@cpf", XML.getElement (request, "ASSIGNED_INSTRUCTOR_CPF"), "@name", XML.getElement (request, "ASSIGNED_INSTRUCTOR_NAME"));
+								"@id", aulaIds [i], "@block", exerciceBlocks [i], "@serial", serialNumber, "@hwid", hwid, "@cpf", instructorCPF, "@name", instructorName);
 						}
 					}
 					break;
@@ -134,14 +135,15 @@ namespace SMKCOM
 				case "createPSSession":
 					string[] sessionIds = XML.getAllElements (request, "AULA_ID");
 					string[] sessionBlocks = XML.getAllElements (request, "EXERCICE_BLOCK");
+					string sessionSerial = XML.getElement (request, "SERIAL_NUMBER"), sessionHwid = XML.getElement (request, "HWID");
 					for (int i = 0; i < sessionIds.Length; i++) {
 						if (sessionIds [i] != "false" && sessionIds [i] != "")
-							queueSession (conn, "createPSSession", SOAP.buildCall ("createPSSession", "AULA_ID", sessionIds [i], "SERIAL_NUMBER", XML.getElement (request, "SERIAL_NUMBER"), "HWID", XML.getElement (request, "HWID"), "EXERCICE_BLOCK", sessionBlocks [i]));
+							queueSession (conn, "createPSSession", SOAP.buildCreatePSSession (sessionIds [i], sessionSerial, sessionHwid, sessionBlocks [i]));
 					}
 					break;
 
 				case "createPSDemo":
-					queueSession (conn, "createPSDemo", SOAP.buildCall ("createPSDemo", "AULA_ID", XML.getElement (request, "AULA_ID"), "SERIAL_NUMBER", XML.getElement (request, "SERIAL_NUMBER"), "HWID", XML.getElement (request, "HWID"), "BEGIN_TIME", XML.getElement (request, "BEGIN_TIME")));
+					queueSession (conn, "createPSDemo", SOAP.buildCreatePSDemo (XML.getElement (request, "AULA_ID"), XML.getElement (request, "SERIAL_NUMBER"), XML.getElement (request, "HWID"), XML.getElement (request, "BEGIN_TIME")));
 					break;
 
 				case "updateStatusAulaPS":

@@ -36,10 +36,7 @@ namespace SMKCOM
 		/// </summary>
 		public static string getElement(string xml, string name)
 		{
-			XmlNodeList nodes = findElements (xml, name);
-			if (nodes == null || nodes.Count == 0)
-				return "false";
-			return nodes [0].InnerText;
+			return getAllElements (xml, name) [0];
 		}
 
 		/// <summary>
