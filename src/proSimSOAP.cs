@@ -65,12 +65,13 @@ namespace ProSimuladorDLL
 			}
 
 			//De la configuración adquirimos el destino de nuestro mensaje
+			serviceName = "";
 			foreach (string linea in cfg.getVariables()) {
 				// Each config line is expected as "request=service". A line with no '=' makes
 				// mivar[1] throw if its first part matches.
 				string[] mivar = linea.Split (new char[]{ '=' });
-				// serviceName is a field and is only assigned on a match. If no "name=value" line
-				// matches, it keeps the value from the previous call on this instance.
+				// serviceName is only assigned on a match. If no "name=value" line matches, it stays
+				// empty and the request gets code 789.
 				if (mivar [0] == serviceNameRequest) {
 					serviceName = mivar [1];
 				}
@@ -390,8 +391,8 @@ namespace ProSimuladorDLL
 				} else {
 
 					// For session_end, any WebException from the service is reported to the
-					// simulator as success with code 00.
-					return "<?xml version=\"1.0\" encoding=\"utf-8\"?><" + serviceNameRequest + "><RETURN_CODE>00</RETURN_CODE><RETURN_MESSAGE>Operación realizada con éxito</RETURN_MESSAGE></" + serviceNameRequest + ">";
+					// simulator as success with code 00, and the session is stored locally below.
+					retXML = "<?xml version=\"1.0\" encoding=\"utf-8\"?><" + serviceNameRequest + "><RETURN_CODE>00</RETURN_CODE><RETURN_MESSAGE>Operación realizada con éxito</RETURN_MESSAGE></" + serviceNameRequest + ">";
 				}
 
 			}
@@ -477,7 +478,7 @@ namespace ProSimuladorDLL
 								element7.AppendChild (element9);
 
 								XmlElement element10 = doc.CreateElement ("NEXT_AULA");
-								element10.InnerText = ExBlockArray [1];
+								element10.InnerText = ExBlockArray.Length > 1 ? ExBlockArray [1] : "";
 								element7.AppendChild (element10);
 
 								element4.AppendChild (element7);
@@ -786,7 +787,7 @@ namespace ProSimuladorDLL
 		/// </summary>
 		private void writeSSNFile(string sessionID, string simulatorID, string fileName){
 			//Montamos la fecha actual
-			string yourDateTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+			DateTime yourDateTime = DateTime.Now;
 
 			//Montamos el xml de la petición
 			string message = "<?xml version=\"1.0\"?><SESSION_STATUS_REQUEST><ID_SIMULATOR_SERIAL_CODE>"+simulatorID+"</ID_SIMULATOR_SERIAL_CODE><ID_TRANSACTION_TYPE>2</ID_TRANSACTION_TYPE><IDENT_PARTNER>SIMULATOR_CODE_PLACEHOLDER</IDENT_PARTNER><AULA_ID>"+sessionID+"</AULA_ID><STATUS>4</STATUS><NOW>"+string.Format("{0:yyyyMMddHHmm}", yourDateTime)+"</NOW></SESSION_STATUS_REQUEST>";
@@ -803,8 +804,7 @@ namespace ProSimuladorDLL
 
 
 		/// <summary>
-		/// On a WebException the exception message is returned in place of a token, so callers
-		/// cannot tell the two apart by type.
+		/// On a WebException the empty token is returned.
 		/// </summary>
 		public string getToken(){
 			myToken = "";
@@ -823,9 +823,9 @@ namespace ProSimuladorDLL
 			try{
 				response=SOAP.performSOAPOperation (getKeyWithoutDate, "ICrmService/GetKeyWithoutDate", "http://crm-service.example/CRMService/CrmService.svc");
 
-			}catch (System.Net.WebException webException) {
+			}catch (System.Net.WebException) {
 
-				return webException.Message;
+				return myToken;
 			}
 
 			// myToken is reset first, so a failed call never leaves an older token in the field.

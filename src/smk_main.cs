@@ -588,6 +588,7 @@ namespace ProSimuladorDLL
                 objReader.Close();
                 System.IO.File.Delete(filePath);
                 lobj.writeToLog("Fichero: " + filePath + " borrado correctamente.");
+                lobj.closeLog();
                 return (int)ErrorNum.SMK_OK;
             }
             catch (Exception e)
@@ -603,6 +604,7 @@ namespace ProSimuladorDLL
                     System.IO.File.Delete(filePath);
                     lobj.writeToLog("Fichero " + filePath + " eliminado por tener mas de 10 días de antigüedad.");
                 }
+                lobj.closeLog();
                 return (int)ErrorNum.SMK_SOAP_ERROR;
             }
         }

@@ -48,6 +48,8 @@ namespace Tests
 			string reply = new proSimSOAP ().sendSOAPMessage (RequestTests.login ("", "BIO-0002"));
 			Assert.Equal ("00", XML.getElement (reply, "RETURN_CODE"));
 			Assert.Equal ("2001", XML.getElement (reply, "SESSION_ID"));
+			// One class: the log stays open to the reply.
+			Assert.Contains (reply, File.ReadAllText (Path.Combine ("Data", "ProSimulador", "ProsimuladorDLL_login.log")));
 
 			reply = new proSimSOAP ().sendSOAPMessage (RequestTests.login ("00000000000", ""));
 			Assert.Equal ("01", XML.getElement (reply, "RETURN_CODE"));
@@ -118,6 +120,10 @@ namespace Tests
 		{
 			File.WriteAllText (Path.Combine ("Data", "ProSimulador.ini"), File.ReadAllText (Path.Combine ("Data", "ProSimulador.ini")).Replace ("/Simulador.svc", "/Other.svc"));
 			Assert.Equal ("404", XML.getElement (new proSimSOAP ().sendSOAPMessage (RequestTests.login ("11122233344", "")), "RETURN_CODE"));
+
+			// A session end that the service refuses is still kept.
+			Assert.Equal ("00", XML.getElement (end (new proSimSOAP (), "2001"), "RETURN_CODE"));
+			Assert.True (File.Exists (Path.Combine ("Data", "Sessions", "2001.pss")));
 		}
 
 		[Fact]
