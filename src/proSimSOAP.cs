@@ -252,7 +252,11 @@ namespace ProSimuladorDLL
 						LOG.sendLog (serialNumber, hwid, "Versión: " + numVersion + " [" + serviceName + "] - dll a Simulador", retXML, "", "webservice");
 					}
 					beginTime = string.Format ("{0:yyyy-MM-dd HH:mm:ss}", DateTime.Now);
-					SOAP.closePSDemo (operationID, beginTime);
+					try {
+						SOAP.closePSDemo (operationID, beginTime);
+					} catch (System.Net.WebException e) {
+						Console.WriteLine ("Error closePSDemo: " + e.Message);
+					}
 					myLog.writeToLog (retXML);
 					return retXML;
 				}

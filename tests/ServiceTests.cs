@@ -161,7 +161,9 @@ namespace Tests
 		public void CallsWaitInTheDatabase()
 		{
 			Assert.Equal ("00", XML.getElement (new proSimSOAP ().sendSOAPMessage (RequestTests.login ("11122233344", "")), "RETURN_CODE"));
-			Assert.Equal ("00", XML.getElement (ServiceTests.send (new proSimSOAP (), "SESSION_BEGIN_REQUEST", "<SIMULATION_TYPE>5</SIMULATION_TYPE><SESSION_ID>0</SESSION_ID>"), "RETURN_CODE"));
+			proSimSOAP demo = new proSimSOAP ();
+			Assert.Equal ("00", XML.getElement (ServiceTests.send (demo, "SESSION_BEGIN_REQUEST", "<SIMULATION_TYPE>5</SIMULATION_TYPE><SESSION_ID>0</SESSION_ID>"), "RETURN_CODE"));
+			Assert.Equal ("0", XML.getElement (ServiceTests.end (demo, "0"), "RETURN_CODE"));
 			Assert.Equal ("00", XML.getElement (ServiceTests.end (new proSimSOAP (), "1001"), "RETURN_CODE"));
 
 			Assert.Equal (new[]{ "createPSSession", "createPSDemo", "closeSession2" }, column ("SELECT OPERATION FROM SESSIONS_PS ORDER BY ID"));
