@@ -34,9 +34,9 @@ namespace ProSimuladorDLL
 
 			//Comprobamos la ruta de ini
 			if (cfg.getConfigFile() != "") {
-				// readConfigFile returns 1 when the data directory in the ini is not valid.
-				int funcionCPF=cfg.readConfigFile(cfg.getConfigFile());
-				if(funcionCPF==1){
+				// readConfigFile returns SMK_INI_NOT_FOUND when the settings file is missing.
+				int readResult=cfg.readConfigFile(cfg.getConfigFile());
+				if(readResult==(int)ErrorNum.SMK_INI_NOT_FOUND){
 					Console.WriteLine("El directorio de datos del .ini no es correcto: "+cfg.getDataDir());				
 				}
 			}

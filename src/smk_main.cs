@@ -306,7 +306,7 @@ namespace ProSimuladorDLL
                 }
                 objReader.Close();
 
-                return 0;   //Return 0 - FILE_READ_SUCCESS
+                return (int)ErrorNum.SMK_OK;
         }
         /// <summary>
         /// The folder is checked before the endpoint, so a file missing both reports
