@@ -163,8 +163,7 @@ namespace ProSimuladorDLL
 						System.IO.File.Delete (path);
 
 					try {
-						string xsltFile = string.Empty;
-						xsltFile = cfg.getDataDir() + @"\"+ serviceName + "Result.xsl";
+						string xsltFile = cfg.getDataDir() + @"\"+ serviceName + "Result.xsl";
 
 						retXML = XML.buildSOAPMessage(allText, xsltFile, "utf-8");
 						if (cfg.getTrace () == "true") {
@@ -193,8 +192,7 @@ namespace ProSimuladorDLL
 					demoFlag = true;
 					// The id is minutes, seconds and ten-thousandths of a second, so it repeats
 					// every hour. For example, 10:34:56.7891 gives "DEMO_34567891".
-					string a = string.Format ("{0:mmssffff}", DateTime.Now);
-					operationID="DEMO_"+ a;
+					operationID="DEMO_"+ string.Format ("{0:mmssffff}", DateTime.Now);
 				} else {
 					demoFlag = false;
 					operationID = XML.getElement (message, "SESSION_ID");
@@ -287,7 +285,6 @@ namespace ProSimuladorDLL
 			}
 
 			string xmlOut = string.Empty;
-			string xsltFileOut = string.Empty;
 			try {
 
 				// errorFuncCode is still 0 only when serviceName matched none of login,
@@ -297,7 +294,7 @@ namespace ProSimuladorDLL
 				}
 
 				//Transformacion a la salida
-				xsltFileOut = cfg.getDataDir () + @"\" + serviceName + ".xsl";
+				string xsltFileOut = cfg.getDataDir () + @"\" + serviceName + ".xsl";
 
 				// The request is turned into the web-service payload by "<serviceName>.xsl" in the
 				// data directory. Any failure here returns code 8.
@@ -335,8 +332,7 @@ namespace ProSimuladorDLL
 				int numberErr = 0;
 				// COD_RETURN must parse as an integer. Otherwise code 51 is returned and the login
 				// post-processing below is skipped.
-				bool result = int.TryParse(retCode, out numberErr);
-				if (result) {
+				if (int.TryParse(retCode, out numberErr)) {
 					Console.WriteLine("numberErr now = {0}", numberErr);
 
 					if (cfg.getTrace () == "true") {
@@ -369,7 +365,7 @@ namespace ProSimuladorDLL
 
 						using (Stream data = response.GetResponseStream ()) {
 							using (var reader = new StreamReader (data)) {
-								string text = reader.ReadToEnd ();
+								reader.ReadToEnd ();
 							}
 						}
 						switch (httpResponse.StatusCode) {
@@ -521,8 +517,7 @@ namespace ProSimuladorDLL
 			}
 
 			try {
-				string xsltFile = string.Empty;
-				xsltFile = cfg.getDataDir() + @"\"+ serviceName + "Result.xsl";
+				string xsltFile = cfg.getDataDir() + @"\"+ serviceName + "Result.xsl";
 
 				// The reply to the simulator is made by "<serviceName>Result.xsl". On failure
 				// retXML keeps its earlier value, which may be empty.
@@ -779,9 +774,7 @@ namespace ProSimuladorDLL
 		/// </summary>
 		public static string buildCheckWS(){
 
-			string message = "<?xml version=\"1.0\" encoding=\"utf-8\"?><SOAP-ENV:Envelope SOAP-ENV:encodingStyle=\"http://schemas.xmlsoap.org/soap/encoding/\" xmlns:SOAP-ENV=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:SOAP-ENC=\"http://schemas.xmlsoap.org/soap/encoding/\"><SOAP-ENV:Body><ns3715:checkWSSoc xmlns:ns3715=\"http://tempuri.org\"><__numeric_0><KEY xsi:type=\"xsd:string\">0123456789</KEY></__numeric_0></ns3715:checkWSSoc></SOAP-ENV:Body></SOAP-ENV:Envelope>";
-
-			return message;
+			return "<?xml version=\"1.0\" encoding=\"utf-8\"?><SOAP-ENV:Envelope SOAP-ENV:encodingStyle=\"http://schemas.xmlsoap.org/soap/encoding/\" xmlns:SOAP-ENV=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:SOAP-ENC=\"http://schemas.xmlsoap.org/soap/encoding/\"><SOAP-ENV:Body><ns3715:checkWSSoc xmlns:ns3715=\"http://tempuri.org\"><__numeric_0><KEY xsi:type=\"xsd:string\">0123456789</KEY></__numeric_0></ns3715:checkWSSoc></SOAP-ENV:Body></SOAP-ENV:Envelope>";
 		}
 
 
@@ -839,8 +832,7 @@ namespace ProSimuladorDLL
 		}
 
 		public string getVersionDLL(){
-			string version = "1.201505071540";
-			return version;
+			return "1.201505071540";
 		}
 	}
 }

@@ -539,9 +539,8 @@ namespace ProSimuladorDLL
             StreamReader objReader = new System.IO.StreamReader(filePath);
             try
             {
-                String ret;
                 soap = new proSimSOAP();
-                ret = soap.sendSOAPMessage(objReader.ReadToEnd());
+                soap.sendSOAPMessage(objReader.ReadToEnd());
                 // The reader is closed before the delete, because an open handle blocks deleting
                 // the file on Windows.
                 objReader.Close();
@@ -552,12 +551,10 @@ namespace ProSimuladorDLL
             {
                 objReader.Close();
                 System.Console.WriteLine("ERROR readXMLFile\n" + e.Message + "\n" + e.StackTrace);
-                DateTime dt;
-                dt = DateTime.Now;
                 // Files that fail to send are kept for a later retry until they are more than 10
                 // days old. For example, on the 20th, a file last written on the 9th is deleted,
                 // and one written on the 11th is kept.
-                dt = dt.AddDays(-10);
+                DateTime dt = DateTime.Now.AddDays(-10);
                 if (System.IO.File.GetLastWriteTime(filePath) < dt)
                 {
                     System.IO.File.Delete(filePath);
@@ -595,9 +592,7 @@ namespace ProSimuladorDLL
             {
                 objReader.Close();
                 lobj.writeToLog("ERROR readTransactionLog\n" + e.Message + "\n" + e.StackTrace);
-                DateTime dt;
-                dt = DateTime.Now;
-                dt = dt.AddDays(-10);
+                DateTime dt = DateTime.Now.AddDays(-10);
                 // Same 10-day rule as readXMLFile, based on the last write time.
                 if (System.IO.File.GetLastWriteTime(filePath) < dt)
                 {
@@ -627,9 +622,7 @@ namespace ProSimuladorDLL
             {
                 objReader.Close();
                 System.Console.WriteLine(e.Message);
-                DateTime dt;
-                dt = DateTime.Now;
-                dt = dt.AddDays(-10);
+                DateTime dt = DateTime.Now.AddDays(-10);
                 if (System.IO.File.GetLastWriteTime(filePath) < dt)
                 {
                     System.IO.File.Delete(filePath);
@@ -711,7 +704,7 @@ namespace ProSimuladorDLL
                     lobj.closeLog();
                     if ((retcode == (int)ErrorNum.SMK_SOAP_UNAVAILABLE) || (retcode == (int)ErrorNum.SMK_NO_CONNECTION))
                     {
-                        return (int)retcode;
+                        return retcode;
                     }
                     return (int)ErrorNum.SMK_OK;
                 
@@ -771,7 +764,7 @@ namespace ProSimuladorDLL
                 lobj.closeLog();
                 if ((retcode == (int)ErrorNum.SMK_SOAP_UNAVAILABLE) || (retcode == (int)ErrorNum.SMK_NO_CONNECTION))
                 {
-                    return (int)retcode;
+                    return retcode;
                 }
 
                 return (int)ErrorNum.SMK_OK;
@@ -828,7 +821,7 @@ namespace ProSimuladorDLL
                 lobj.closeLog();
                 if ((retcode == (int)ErrorNum.SMK_SOAP_UNAVAILABLE) || (retcode == (int)ErrorNum.SMK_NO_CONNECTION))
                 {
-                    return (int)retcode;
+                    return retcode;
                 }
 
                 return (int)ErrorNum.SMK_OK;
