@@ -42,8 +42,8 @@ namespace ProSimuladorDLL
 			}
 
 			//Comprobamos la ruta de los datos
-			string[] getOpIDs = new string[0];
-			string[] getOpID_Ex = new string[0];
+			string[] aulaIds = new string[0];
+			string[] exerciceBlocks = new string[0];
 			string hwid_OL = String.Empty;
 
 			numVersion = getVersionDLL();
@@ -115,11 +115,11 @@ namespace ProSimuladorDLL
 				if (alumnBio == "" && alumnCPF == "") {
 
 					//Buscamos aula
-					WMI objWBioASP = new WMI ();
-					string[] funcDataWMIWS = new string[]{ "nextAulaPS"};
+					WMI nextAulaObjWMI = new WMI ();
+					string[] nextAulaFuncWMI = new string[]{ "nextAulaPS"};
 					// dbFunc("nextAulaPS") is expected to leave its answer in
 					// nextAulaPSResponse.xml, which is read right after.
-					objWBioASP.dbFunc (funcDataWMIWS);
+					nextAulaObjWMI.dbFunc (nextAulaFuncWMI);
 
 					string path = @".\Data\Prosimulador\nextAulaPSResponse.xml";
 					System.IO.StreamReader responseReader = new System.IO.StreamReader (path);
@@ -240,7 +240,7 @@ namespace ProSimuladorDLL
 
 				errorFuncCode=1;
 
-				string beginTime;
+				string endTime;
 
 				if (demoFlag) {
 					retXML = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><SESSION_END_RESPONSE><RETURN_CODE>0</RETURN_CODE><RETURN_MESSAGE>Session end no enviado por ser modo demo.</RETURN_MESSAGE></SESSION_END_RESPONSE>";
@@ -249,9 +249,9 @@ namespace ProSimuladorDLL
 					if (cfg.getTrace () == "true") {
 						LOG.sendLog (serialNumber, hwid, "Versión: " + numVersion + " [" + serviceName + "] - dll a Simulador", retXML, "", "webservice");
 					}
-					beginTime = string.Format ("{0:yyyy-MM-dd HH:mm:ss}", DateTime.Now);
+					endTime = string.Format ("{0:yyyy-MM-dd HH:mm:ss}", DateTime.Now);
 					try {
-						SOAP.closePSDemo (operationID, beginTime);
+						SOAP.closePSDemo (operationID, endTime);
 					} catch (System.Net.WebException e) {
 						Console.WriteLine ("Error closePSDemo: " + e.Message);
 					}
@@ -431,17 +431,17 @@ namespace ProSimuladorDLL
 
 								// SERIAL_NUMBER and HWID are appended so that the copy stored by
 								// insertAulasPS carries the simulator identity.
-								XmlElement element = doc.CreateElement ("SERIAL_NUMBER");
-								element.InnerText = serialNumber;
+								XmlElement serialNumberElement = doc.CreateElement ("SERIAL_NUMBER");
+								serialNumberElement.InnerText = serialNumber;
 								Console.WriteLine ("nodoSN\n" + serialNumber);
 								myLog.writeToLog("nodoSN\n" + serialNumber);
-								root.AppendChild (element);
+								root.AppendChild (serialNumberElement);
 
 								Console.WriteLine ("Creo el nodo HWID");
 								myLog.writeToLog("Creo el nodo HWID");
-								XmlElement element2 = doc.CreateElement ("HWID");
-								element2.InnerText = hwid;
-								root.AppendChild (element2);
+								XmlElement hwidElement = doc.CreateElement ("HWID");
+								hwidElement.InnerText = hwid;
+								root.AppendChild (hwidElement);
 
 								serverResponse = doc.OuterXml;
 
@@ -458,31 +458,31 @@ namespace ProSimuladorDLL
 								nodeLesson.ParentNode.RemoveChild (nodeLesson);
 								Console.WriteLine ("Creo el nodo LESSON...");
 
-								XmlElement element4 = doc.CreateElement ("LESSON");
+								XmlElement lessonElement = doc.CreateElement ("LESSON");
 
-								XmlElement element5 = doc.CreateElement ("ASSIGNED_INSTRUCTOR_CPF");
-								element5.InnerText = assignedInstructorCPF;
-								element4.AppendChild (element5);
+								XmlElement instructorCPFElement = doc.CreateElement ("ASSIGNED_INSTRUCTOR_CPF");
+								instructorCPFElement.InnerText = assignedInstructorCPF;
+								lessonElement.AppendChild (instructorCPFElement);
 
-								XmlElement element6 = doc.CreateElement ("ASSIGNED_INSTRUCTOR_NAME");
-								element6.InnerText = assignedInstructorName;
-								element4.AppendChild (element6);
+								XmlElement instructorNameElement = doc.CreateElement ("ASSIGNED_INSTRUCTOR_NAME");
+								instructorNameElement.InnerText = assignedInstructorName;
+								lessonElement.AppendChild (instructorNameElement);
 
-								XmlElement element7 = doc.CreateElement ("LECTURE_CONFIG");
-								XmlElement element8 = doc.CreateElement ("AULA_ID");
-								element8.InnerText = nodeId [0];
-								element7.AppendChild (element8);
+								XmlElement lectureConfigElement = doc.CreateElement ("LECTURE_CONFIG");
+								XmlElement aulaIdElement = doc.CreateElement ("AULA_ID");
+								aulaIdElement.InnerText = nodeId [0];
+								lectureConfigElement.AppendChild (aulaIdElement);
 
-								XmlElement element9 = doc.CreateElement ("EXERCICE_BLOCK");
-								element9.InnerText = ExBlockArray [0];
-								element7.AppendChild (element9);
+								XmlElement exerciceBlockElement = doc.CreateElement ("EXERCICE_BLOCK");
+								exerciceBlockElement.InnerText = ExBlockArray [0];
+								lectureConfigElement.AppendChild (exerciceBlockElement);
 
-								XmlElement element10 = doc.CreateElement ("NEXT_AULA");
-								element10.InnerText = ExBlockArray.Length > 1 ? ExBlockArray [1] : "";
-								element7.AppendChild (element10);
+								XmlElement nextAulaElement = doc.CreateElement ("NEXT_AULA");
+								nextAulaElement.InnerText = ExBlockArray.Length > 1 ? ExBlockArray [1] : "";
+								lectureConfigElement.AppendChild (nextAulaElement);
 
-								element4.AppendChild (element7);
-								root.AppendChild (element4);
+								lessonElement.AppendChild (lectureConfigElement);
+								root.AppendChild (lessonElement);
 
 
 
@@ -496,19 +496,19 @@ namespace ProSimuladorDLL
 							Console.WriteLine ("Error log respuesta transformada" + exLog.Message);
 						}
 					}
-					getOpIDs = XML.getAllElements (serverResponse, "AULA_ID");
-					getOpID_Ex = XML.getAllElements (serverResponse, "EXERCICE_BLOCK");
+					aulaIds = XML.getAllElements (serverResponse, "AULA_ID");
+					exerciceBlocks = XML.getAllElements (serverResponse, "EXERCICE_BLOCK");
 
 					// getAllElements is assumed here to return at least one entry; "false" in the
 					// first one means no class.
-					if (getOpIDs [0] == "false") {
+					if (aulaIds [0] == "false") {
 						operationID = "0";
 					} else {
 						// Only the last AULA_ID and EXERCICE_BLOCK pair stays in operationID and
 						// exerciceType.
-						for (int i = 0; i < getOpIDs.Length; i++) {
-							operationID = getOpIDs [i];
-							exerciceType = getOpID_Ex [i];
+						for (int i = 0; i < aulaIds.Length; i++) {
+							operationID = aulaIds [i];
+							exerciceType = exerciceBlocks [i];
 						}
 					}
 				} else {
@@ -538,11 +538,11 @@ namespace ProSimuladorDLL
 					switch (serviceName) {
 
 					case "login":
-						for (int i = 0; i < getOpIDs.Length; i++) {
-							// Entries that are "false" or empty are skipped, so getOpIDs and
-							// getOpID_Ex must line up by index.
-							if (getOpIDs [i] != "false" && !String.IsNullOrEmpty (getOpIDs [i])) {
-								SOAP.createPSSession (getOpIDs [i], serialNumber, hwid, getOpID_Ex [i]);
+						for (int i = 0; i < aulaIds.Length; i++) {
+							// Entries that are "false" or empty are skipped, so aulaIds and
+							// exerciceBlocks must line up by index.
+							if (aulaIds [i] != "false" && !String.IsNullOrEmpty (aulaIds [i])) {
+								SOAP.createPSSession (aulaIds [i], serialNumber, hwid, exerciceBlocks [i]);
 								myLog.writeToLog( "<< Guardamos en sqlite la sesión [obsoleto] >>");
 								myLog.writeToLog( "<< Sesión guardarda correctamente en sqlite [obsoleto] >>");
 							}
@@ -651,7 +651,7 @@ namespace ProSimuladorDLL
 					writer.WriteStartElement ("createPSSession");
 					// SERIAL_NUMBER and HWID are written only when the first class id is usable.
 					// AULA_ID and EXERCICE_BLOCK pairs follow for every usable id.
-					if (getOpIDs.Length > 0 && getOpIDs[0]!="false" && !String.IsNullOrEmpty (getOpIDs[0])){
+					if (aulaIds.Length > 0 && aulaIds[0]!="false" && !String.IsNullOrEmpty (aulaIds[0])){
 					writer.WriteElementString ("SERIAL_NUMBER", serialNumber);
 					writer.WriteElementString ("HWID", hwid_OL);
 					}
@@ -661,10 +661,10 @@ namespace ProSimuladorDLL
 					if (hwid_OL == ""){					
 						hwid_OL=XML.getElement (message, "HWID");
 					}
-					for (int i = 0; i < getOpIDs.Length; i++) {
-						if (getOpIDs [i] != "false" && !String.IsNullOrEmpty (getOpIDs [i])) {
-							writer.WriteElementString ("AULA_ID", getOpIDs [i]);
-							writer.WriteElementString ("EXERCICE_BLOCK", getOpID_Ex [i]);
+					for (int i = 0; i < aulaIds.Length; i++) {
+						if (aulaIds [i] != "false" && !String.IsNullOrEmpty (aulaIds [i])) {
+							writer.WriteElementString ("AULA_ID", aulaIds [i]);
+							writer.WriteElementString ("EXERCICE_BLOCK", exerciceBlocks [i]);
 						}
 					}
 					writer.WriteEndElement ();
